@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Runtime.InteropServices;
-using Frankfort.Threading;
 using Libs.Core;
 using Libs.Managers;
 using Libs.Threads;

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using Libs.Utils;
-using Game.ProtoType;
 using UnityEngine;
 
 namespace GSocket {

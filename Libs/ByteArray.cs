@@ -1,0 +1,106 @@
+using System;
+using System.Text;
+
+namespace Libs.Utils
+{
+	/// <summary>
+	/// A growable byte buffer. Writes go at position and grow the buffer by growSize as needed; reads may run
+	/// to the end of the buffer.
+	/// </summary>
+	public class ByteArray : IDisposable
+	{
+		public enum EndianEnum
+		{
+			Big,
+			Little
+		}
+
+		private byte[] _bytes;
+		private int _length;
+		private int _growSize;
+		private EndianEnum _endian;
+
+		public ByteArray(int capacity, int growSize) : this(new byte[capacity], 0, growSize, EndianEnum.Big)
+		{
+		}
+
+		/// <summary>
+		/// Wraps bytes as they are, with length bytes already written and position at length.
+		/// </summary>
+		public ByteArray(byte[] bytes, int length, int growSize, EndianEnum endian)
+		{
+			_bytes = bytes;
+			_length = length;
+			_growSize = growSize;
+			_endian = endian;
+			position = length;
+		}
+
+		public int position { get; set; }
+
+		public byte[] bytes
+		{
+			get { return _bytes; }
+		}
+
+		public void WriteInt(int value)
+		{
+			byte[] b = BitConverter.GetBytes(value);
+			if (BitConverter.IsLittleEndian != (_endian == EndianEnum.Little))
+			{
+				Array.Reverse(b);
+			}
+			write(b, 0, 4);
+		}
+
+		/// <summary>
+		/// A 2-byte length, then the UTF-8 bytes.
+		/// </summary>
+		public void WriteUTF(string value)
+		{
+			byte[] utf = Encoding.UTF8.GetBytes(value);
+			write(_endian == EndianEnum.Big
+				? new byte[] { (byte)(utf.Length >> 8), (byte)utf.Length }
+				: new byte[] { (byte)utf.Length, (byte)(utf.Length >> 8) }, 0, 2);
+			write(utf, 0, utf.Length);
+		}
+
+		public int ReadInt()
+		{
+			byte[] b = ReadBytes(4);
+			if (BitConverter.IsLittleEndian != (_endian == EndianEnum.Little))
+			{
+				Array.Reverse(b);
+			}
+			return BitConverter.ToInt32(b, 0);
+		}
+
+		public byte[] ReadBytes(int count)
+		{
+			if (count < 0 || position + count > _bytes.Length)
+			{
+				throw new IndexOutOfRangeException("ByteArray: reading " + count + " bytes at " + position);
+			}
+			byte[] result = new byte[count];
+			Buffer.BlockCopy(_bytes, position, result, 0, count);
+			position += count;
+			return result;
+		}
+
+		private void write(byte[] source, int offset, int count)
+		{
+			if (position + count > _bytes.Length)
+			{
+				Array.Resize(ref _bytes, Math.Max(position + count, _bytes.Length + _growSize));
+			}
+			Buffer.BlockCopy(source, offset, _bytes, position, count);
+			position += count;
+			_length = Math.Max(_length, position);
+		}
+
+		public void Dispose()
+		{
+			_bytes = null;
+		}
+	}
+}

@@ -16,7 +16,6 @@ namespace Libs.Utils
 		}
 
 		private byte[] _bytes;
-		private int _length;
 		private int _growSize;
 		private EndianEnum _endian;
 
@@ -30,7 +29,6 @@ namespace Libs.Utils
 		public ByteArray(byte[] bytes, int length, int growSize, EndianEnum endian)
 		{
 			_bytes = bytes;
-			_length = length;
 			_growSize = growSize;
 			_endian = endian;
 			position = length;
@@ -95,7 +93,6 @@ namespace Libs.Utils
 			}
 			Buffer.BlockCopy(source, offset, _bytes, position, count);
 			position += count;
-			_length = Math.Max(_length, position);
 		}
 
 		public void Dispose()

@@ -25,15 +25,25 @@ namespace Libs.Threads
 		public static void DispatchToMainThread(Action<object> action, object arg,
 			bool waitForExecution = false, bool safeMode = true)
 		{
-			ManualResetEvent done = new ManualResetEvent(false);
+			ManualResetEvent done = waitForExecution ? new ManualResetEvent(false) : null;
 			ThreadBridge.ExecuteAtMainThread(() =>
 			{
-				run(() => action(arg), safeMode);
-				done.Set();
+				try
+				{
+					run(() => action(arg), safeMode);
+				}
+				finally
+				{
+					if (done != null)
+					{
+						done.Set();
+					}
+				}
 			});
-			if (waitForExecution)
+			if (done != null)
 			{
 				done.WaitOne();
+				done.Close();
 			}
 		}
 

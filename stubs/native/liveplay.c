@@ -100,13 +100,16 @@ static const char *device_list(const char *variable, const char *fallback, int *
 #define FORMAT_AUDIO(name, key) int name(void *player, unsigned short rate, unsigned short bits, unsigned short channels) { \
     char text[64]; (void)player; snprintf(text, sizeof text, "%u/%u/%u", rate, bits, channels); liveplay_keep(key, text); return 0; }
 
-/* GPlayer.Player: the live stream player. */
-int SSCL_Initial(const char *url, status_callback cb) {
+/* An empty url fails; else the url is kept and cb registered. */
+static int initial(const char *url, const char *key, status_callback *slot, status_callback cb) {
     if (!url || !*url) return -1;
-    liveplay_keep("player.url", url);
-    player_cb = cb;
+    liveplay_keep(key, url);
+    *slot = cb;
     return 0;
 }
+
+/* GPlayer.Player: the live stream player. */
+int SSCL_Initial(const char *url, status_callback cb) { return initial(url, "player.url", &player_cb, cb); }
 int SSCL_Play(void) { liveplay_keep("player.state", "playing"); report(player_cb, 2); return 0; }
 int SSCL_ChangeUrl(const char *url) { liveplay_keep("player.url", url); report(player_cb, 2); return 0; }
 void SetTextureFromUnity(void *texture) { keep_int("texture", (long long)(size_t)texture); }
@@ -183,12 +186,7 @@ const char *DALRATRA_OnlyAudioGetAudioProcess(void *player, int *length) { (void
 KEEP_INT(DALRATRA_OnlyAudioSetAudioProcessIndex, "voice.process_index")
 
 /* JalneRaPlayer.AudioPlayer: the audio-only player. */
-int SSCL_AudioOnly_Initial(const char *url, status_callback cb) {
-    if (!url || !*url) return -1;
-    liveplay_keep("audio.url", url);
-    audio_cb = cb;
-    return 0;
-}
+int SSCL_AudioOnly_Initial(const char *url, status_callback cb) { return initial(url, "audio.url", &audio_cb, cb); }
 int SSCL_AudioOnly_Play(void) { liveplay_keep("audio.state", "playing"); report(audio_cb, 11); return 0; }
 int SSCL_AudioOnly_ChangeUrl(const char *url) { liveplay_keep("audio.url", url); return 0; }
 int SSCL_AudioOnly_SetAudioVolume(int volume) { keep_int("audio.volume", volume); return 0; }

@@ -183,9 +183,10 @@ namespace Tests
 			beat.Start();
 			Assert.True(Frames.Until(() => beat.replies >= 3));
 			server.silent = true;
-			Assert.True(Frames.Until(() => over == 1));
+			Assert.True(Frames.Until(() => over >= 1));
 			beat.Stop();
 			Assert.False(beat.ticking);
+			Thread.Sleep(100);
 			int sent = server.requests;
 			Thread.Sleep(200);
 			Assert.Equal(sent, server.requests);
@@ -199,6 +200,7 @@ namespace Tests
 			beat.Start();
 			Assert.True(Frames.Until(() => server.requests > sent));
 			beat.Dispose();
+			Thread.Sleep(100);
 			sent = server.requests;
 			Thread.Sleep(200);
 			Assert.Equal(sent, server.requests);

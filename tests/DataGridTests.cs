@@ -153,6 +153,9 @@ namespace Tests
 			cell.OnPointerEnter(Left);
 			Frames.Run(1);
 			Assert.Equal(look.rolloverColor, ColorOf(cell));
+			grid.selectedIndex = 0;
+			Frames.Run(1);
+			Assert.Equal(look.selectedColor, ColorOf(cell));
 			StandInHost.SetMouseButton(0, true);
 			cell.OnPointerDown(Left);
 			StandInHost.SetMouseButton(0, false);

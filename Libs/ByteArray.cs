@@ -43,12 +43,7 @@ namespace Libs.Utils
 
 		public void WriteInt(int value)
 		{
-			byte[] b = BitConverter.GetBytes(value);
-			if (BitConverter.IsLittleEndian != (_endian == EndianEnum.Little))
-			{
-				Array.Reverse(b);
-			}
-			write(b, 0, 4);
+			write(ordered(BitConverter.GetBytes(value)), 0, 4);
 		}
 
 		/// <summary>
@@ -57,20 +52,25 @@ namespace Libs.Utils
 		public void WriteUTF(string value)
 		{
 			byte[] utf = Encoding.UTF8.GetBytes(value);
-			write(_endian == EndianEnum.Big
-				? new byte[] { (byte)(utf.Length >> 8), (byte)utf.Length }
-				: new byte[] { (byte)utf.Length, (byte)(utf.Length >> 8) }, 0, 2);
+			write(ordered(BitConverter.GetBytes((ushort)utf.Length)), 0, 2);
 			write(utf, 0, utf.Length);
 		}
 
 		public int ReadInt()
 		{
-			byte[] b = ReadBytes(4);
+			return BitConverter.ToInt32(ordered(ReadBytes(4)), 0);
+		}
+
+		/// <summary>
+		/// Turns bytes between this machine's order and the buffer's, in place.
+		/// </summary>
+		private byte[] ordered(byte[] b)
+		{
 			if (BitConverter.IsLittleEndian != (_endian == EndianEnum.Little))
 			{
 				Array.Reverse(b);
 			}
-			return BitConverter.ToInt32(b, 0);
+			return b;
 		}
 
 		public byte[] ReadBytes(int count)

@@ -114,8 +114,11 @@ namespace Tests
 			grid.Reset();
 			Assert.Empty(events);
 			Assert.Null(grid.datalist);
-			Assert.Empty(grid.selectedIndexes);
 			Assert.Empty(Cells(grid));
+			grid.datalist = new object[] { "a", "b", "c" };
+			Frames.Run(1);
+			Assert.Equal(-1, grid.selectedIndex);
+			Assert.DoesNotContain(Cells(grid), c => c.selected);
 		}
 
 		[Fact]

@@ -160,6 +160,7 @@ namespace Tests
 			public int replies;
 			public Beat() { intervalMS = 50; maxIntervalMS = 5000; }
 			public bool ticking { get { return _ticker != null && _ticker.running; } }
+			public int timeouts { get { return heartBeatTimeoutCount; } }
 			protected override void Request(ref int cmd, ref int subcmd, ref byte[] request)
 			{
 				cmd = 1;
@@ -178,12 +179,13 @@ namespace Tests
 		{
 			Connect();
 			Beat beat = new Beat();
-			int over = 0;
-			beat.onHeartBeatTryOver += b => over++;
+			int over = 0, timeoutsAtFirst = 0;
+			beat.onHeartBeatTryOver += b => { if (over++ == 0) timeoutsAtFirst = beat.timeouts; };
 			beat.Start();
 			Assert.True(Frames.Until(() => beat.replies >= 3));
 			server.silent = true;
 			Assert.True(Frames.Until(() => over >= 1));
+			Assert.Equal(3, timeoutsAtFirst);
 			beat.Stop();
 			Assert.False(beat.ticking);
 			Thread.Sleep(100);

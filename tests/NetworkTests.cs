@@ -59,28 +59,33 @@ namespace Tests
 			Connect();
 			Assert.Equal(1, connects);
 
+			server.silent = true;
+			string stale = null;
+			engine.SendRequest(7, 1, NetworkUtils.GetBytes("stale"), m => stale = "reply", m => stale = "timeout", 3000);
+			engine.Close();
+			Assert.True(Frames.Until(() => !engine.connected));
+			Frames.Run(5);
+			Assert.Equal(1, disconnects);
+			server.silent = false;
+			engine.ReConnect();
+			Assert.True(Frames.Until(() => engine.connected));
+			Assert.Equal(2, connects);
+
 			List<string> replies = new List<string>();
 			Ping ping = null;
-			engine.SendRequest(7, 1, NetworkUtils.GetBytes("first"), m => replies.Add(m.cmd + "/" + m.subcmd + "/" + m.seq + " " + NetworkUtils.GetString(m.respondData)));
-			engine.SendRequest(7, 1, NetworkUtils.GetBytes("second"), m => replies.Add(m.cmd + "/" + m.subcmd + "/" + m.seq + " " + NetworkUtils.GetString(m.respondData)));
+			engine.SendRequest(7, 1, NetworkUtils.GetBytes("first"), m => replies.Add(m.cmd + "/" + m.subcmd + " " + NetworkUtils.GetString(m.respondData)));
+			engine.SendRequest(7, 1, NetworkUtils.GetBytes("second"), m => replies.Add(m.cmd + "/" + m.subcmd + " " + NetworkUtils.GetString(m.respondData)));
 			engine.SendRequest<Ping>(7, 2, new Ping { id = 5, text = "pb" }, m => ping = (Ping)m.respondPbObject);
-			Assert.True(Frames.Until(() => replies.Count == 2 && ping != null));
-			Assert.Equal(new[] { "7/1/1 first", "7/1/2 second" }, replies);
+			Assert.True(Frames.Until(() => replies.Count == 2 && ping != null && stale != null));
+			Assert.Equal(new[] { "7/1 first", "7/1 second" }, replies);
+			Assert.Equal("timeout", stale);
 			Assert.Equal(5, ping.id);
 			Assert.Equal("pb", ping.text);
 
 			server.silent = true;
 			int timedOut = 0;
-			engine.SendRequest(7, 3, new byte[] { 1 }, m => replies.Add("late"), m => timedOut = m.seq, 200);
-			Assert.True(Frames.Until(() => timedOut == 4));
-
-			engine.Close();
-			Assert.True(Frames.Until(() => !engine.connected));
-			Frames.Run(5);
-			Assert.Equal(1, disconnects);
-			engine.ReConnect();
-			Assert.True(Frames.Until(() => engine.connected));
-			Assert.Equal(2, connects);
+			engine.SendRequest(7, 3, new byte[] { 1 }, m => replies.Add("late"), m => timedOut = m.subcmd, 200);
+			Assert.True(Frames.Until(() => timedOut == 3));
 
 			Assert.Equal("", NetworkUtils.GetString(null));
 			Assert.Equal("héllo 你好", NetworkUtils.GetString(NetworkUtils.GetBytes("héllo 你好")));

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: value types, assets, rendering calls, input, resources, logging and attributes.
+// Stand-in for the Unity engine: value types, assets, rendering calls, input, resources, logging (it never throws) and attributes.
 using System;
 using System.Collections.Generic;
 
@@ -92,9 +92,12 @@ namespace UnityEngine
 
 	public static class Debug
 	{
-		public static void Log(object message) { Console.WriteLine(message); }
-		public static void LogWarning(object message) { Console.WriteLine("Warning: " + message); }
-		public static void LogError(object message) { Console.WriteLine("Error: " + message); }
+		public static void Log(object message) { Write(message); }
+		public static void LogWarning(object message) { Write("Warning: " + message); }
+		public static void LogError(object message) { Write("Error: " + message); }
+
+		// Unity's Debug does not throw; at shutdown Mono may close the console before a finalizer logs.
+		static void Write(object line) { try { Console.WriteLine(line); } catch (Exception) { } }
 	}
 
 	[AttributeUsage(AttributeTargets.Field)]

@@ -2,7 +2,9 @@
  * (NetworkEngine). Frames each way: cmd, subcmd, seq, size (4 bytes each, big-endian), then size bytes.
  * Every frame received is written into the engine's buffer (header, then payload) and reported as
  * "onMessage"; a request with no reply by its expiredTime is reported as "onTimeout" with size 0.
- * GSOCKET_MAX_EXPIRED_MS caps every expiredTime. Key derivation is not the closed library's: see below. */
+ * GSOCKET_MAX_EXPIRED_MS caps every expiredTime. seq counts on across engines, and a request pending at a new
+ * create_engine still times out. The timeout thread runs only while requests are pending, so it never keeps a
+ * finished program alive. Key derivation is not the closed library's: see below. */
 #include <netdb.h>
 #include <pthread.h>
 #include <stdio.h>
@@ -28,7 +30,7 @@ static pthread_mutex_t callback_lock = PTHREAD_MUTEX_INITIALIZER; /* one callbac
 static pthread_mutex_t send_lock = PTHREAD_MUTEX_INITIALIZER;
 static unsigned char *engine_buffer;
 static gs_callback log_cb, msg_cb;
-static int sock = -1, seq_counter, timeout_thread_started, group_id;
+static int sock = -1, seq_counter, timeout_thread_running, group_id;
 static pthread_t connection_thread;
 static int connection_running;
 static pending *pending_list;
@@ -91,7 +93,10 @@ static void *timeout_loop(void *arg) {
             if ((*p)->deadline <= now_ms()) { pending *e = *p; *p = e->next; e->next = expired; expired = e; }
             else p = &(*p)->next;
         }
+        int done = !pending_list && !expired;
+        if (done) timeout_thread_running = 0;
         pthread_mutex_unlock(&state_lock);
+        if (done) return NULL;
         while (expired) {
             pending *e = expired;
             expired = e->next;
@@ -99,7 +104,6 @@ static void *timeout_loop(void *arg) {
             free(e);
         }
     }
-    return NULL;
 }
 
 static int read_fully(int fd, unsigned char *p, int size) {
@@ -181,14 +185,6 @@ void GSocket_create_engine(int clienttype, int version, void *buffer, gs_callbac
     log_cb = logCb;
     msg_cb = msgCb;
     pthread_mutex_unlock(&callback_lock);
-    pthread_mutex_lock(&state_lock);
-    while (pending_list) { pending *p = pending_list; pending_list = p->next; free(p); }
-    seq_counter = 0;
-    if (!timeout_thread_started) {
-        pthread_t t;
-        timeout_thread_started = pthread_create(&t, NULL, timeout_loop, NULL) == 0;
-    }
-    pthread_mutex_unlock(&state_lock);
 }
 
 /* Layout (big-endian): int count, count UTF strings (2-byte length, bytes), int count, count ints. */
@@ -220,6 +216,11 @@ int GSocket_send_request(int cmd, int subcmd, const unsigned char *data, int siz
     p->deadline = now_ms() + expiredTime;
     p->next = pending_list;
     pending_list = p;
+    if (!timeout_thread_running) {
+        pthread_t t;
+        timeout_thread_running = pthread_create(&t, NULL, timeout_loop, NULL) == 0;
+        if (timeout_thread_running) pthread_detach(t);
+    }
     pthread_mutex_unlock(&state_lock);
     if (fd >= 0) {
         unsigned char *frame = malloc(16 + (size_t)size);

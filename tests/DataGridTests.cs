@@ -66,6 +66,11 @@ namespace Tests
 			grid.datalist = new object[] { "a" };
 			Frames.Run(1);
 			Assert.Equal(1, grid.transform.childCount);
+			grid.datalist = new object[0];
+			Frames.Run(1);
+			grid.datalist = new object[] { "b" };
+			Frames.Run(1);
+			Assert.Equal(new object[] { "b" }, Cells(grid).Select(c => c.data));
 		}
 
 		[Fact]
@@ -140,6 +145,8 @@ namespace Tests
 			Assert.Equal(new[] { 0 }, grid.selectedIndexes);
 			grid.selectedItems = new object[] { "b" };
 			Assert.Equal(new[] { 0, 1 }, grid.selectedIndexes);
+			grid.datalist = new object[] { "a" };
+			Assert.Equal(new object[] { "a" }, grid.selectedItems);
 		}
 
 		[Fact]

@@ -78,6 +78,7 @@ namespace UGUIExt{
 					}else if(maximumDataLength>0&&_datalist.Length>maximumDataLength){
 						System.Array.Resize(ref _datalist,maximumDataLength );
 					}
+					_selectedIndexes.RemoveAll(index=>index>=_datalist.Length);
 				}
 				Repaint();
 			}
@@ -309,9 +310,9 @@ namespace UGUIExt{
 			}
 			
 			// The loop moves forward only when cells are kept. Otherwise it shrinks the list from
-			// the end until the count equals the data length.
+			// the end until the count equals the data length. The template cell is always kept.
 			for(int i=_datalist==null?0: _datalist.Length;i<_cellList.Count;){
-				if(reserveCellInstance){
+				if(reserveCellInstance||_cellList[i].gameObject==_prefab){
 					_cellList[i].gameObject.SetActive(false);
 					i++;
 				}else{

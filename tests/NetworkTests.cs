@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using GSocket;
@@ -20,8 +21,6 @@ namespace Tests
 
 	public class NetworkTests : IDisposable
 	{
-		static NetworkTests() { Environment.SetEnvironmentVariable("GSOCKET_MAX_EXPIRED_MS", "300"); }
-
 		readonly GameServer server = new GameServer();
 		readonly NetworkEngine engine = NetworkEngine.GetInstance();
 
@@ -61,7 +60,7 @@ namespace Tests
 
 			server.silent = true;
 			string stale = null;
-			engine.SendRequest(7, 1, NetworkUtils.GetBytes("stale"), m => stale = "reply", m => stale = "timeout", 3000);
+			engine.SendRequest(7, 1, NetworkUtils.GetBytes("stale"), m => stale = "reply", m => stale = "timeout", 300);
 			engine.Close();
 			Assert.True(Frames.Until(() => !engine.connected));
 			Frames.Run(5);
@@ -87,9 +86,21 @@ namespace Tests
 			engine.SendRequest(7, 3, new byte[] { 1 }, m => replies.Add("late"), m => timedOut = m.subcmd, 200);
 			Assert.True(Frames.Until(() => timedOut == 3));
 
+			engine.Close();
+			Assert.True(Frames.Until(() => !engine.connected));
+			engine.Dispose();
+			DisposeAnEngine();
+			NetworkEngine fresh = NetworkEngine.GetInstance();
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			Assert.Same(fresh, NetworkEngine.GetInstance());
+
 			Assert.Equal("", NetworkUtils.GetString(null));
 			Assert.Equal("héllo 你好", NetworkUtils.GetString(NetworkUtils.GetBytes("héllo 你好")));
 		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		static void DisposeAnEngine() { NetworkEngine.GetInstance().Dispose(); }
 
 		[Fact]
 		public void BroadcastsReachEveryHandlerUntilRemoved()
@@ -126,10 +137,15 @@ namespace Tests
 			server.Push(9, 2, hi);
 			RoundTrip();
 			Assert.Equal(4, got.Count);
+			engine.SendRequest(9, 2, hi, m => got.Add("request"));
+			engine.AddRespond(100, 0, plain);
+			server.Push(100, 0, hi);
+			Assert.True(Frames.Until(() => got.Count == 6));
+			Assert.Equal(new[] { "plain " + hi.Length, "plain " + hi.Length }, got.Skip(4));
 			engine.RemoveAllRespond();
 			server.Push(9, 2, hi);
 			RoundTrip();
-			Assert.Equal(4, got.Count);
+			Assert.Equal(6, got.Count);
 		}
 
 		[Fact]

@@ -2,9 +2,9 @@
  * (NetworkEngine). Frames each way: cmd, subcmd, seq, size (4 bytes each, big-endian), then size bytes.
  * Every frame received is written into the engine's buffer (header, then payload) and reported as
  * "onMessage"; a request with no reply by its expiredTime is reported as "onTimeout" with size 0.
- * GSOCKET_MAX_EXPIRED_MS caps every expiredTime. seq counts on across engines, and a request pending at a new
- * create_engine still times out. The timeout thread runs only while requests are pending, so it never keeps a
- * finished program alive. Key derivation is not the closed library's: see below. */
+ * seq counts on across engines, and a request pending at a new create_engine still times out. The timeout
+ * thread runs only while requests are pending, so it never keeps a finished program alive. Key derivation is
+ * not the closed library's: see below. */
 #include <netdb.h>
 #include <pthread.h>
 #include <stdio.h>
@@ -207,8 +207,6 @@ void GSocket_set_hosts(const unsigned char *data) {
 }
 
 int GSocket_send_request(int cmd, int subcmd, const unsigned char *data, int size, int expiredTime) {
-    const char *cap = getenv("GSOCKET_MAX_EXPIRED_MS");
-    if (cap && atoi(cap) > 0 && atoi(cap) < expiredTime) expiredTime = atoi(cap);
     pending *p = malloc(sizeof *p);
     pthread_mutex_lock(&state_lock);
     int seq = ++seq_counter, fd = sock;

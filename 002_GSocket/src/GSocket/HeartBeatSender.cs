@@ -49,6 +49,7 @@ namespace GSocket
             }
 
             _ticker = null;
+            GC.SuppressFinalize(this);
         }
 
         public int intervalMS
@@ -133,7 +134,7 @@ namespace GSocket
 
                 Request(ref cmd, ref subcmd, ref request);
                 Log.Info(this, "发送心跳包", cmd, subcmd);
-                NetworkEngine.GetInstance().SendRequest(cmd, subcmd, request, __onRespond, __onTimeout, 100000);//100000 = 测试时间
+                NetworkEngine.GetInstance().SendRequest(cmd, subcmd, request, __onRespond, __onTimeout, intervalMS);
             }
         }
         private void __onRespond(Message msg)

@@ -48,6 +48,7 @@ namespace GSocket
 		public Listener<NetworkEngine> onData;
 		
 		private byte[] _buffer;
+		private GCHandle _bufferHandle;
 		
 		private Dictionary<int, Dictionary<int, object>> _msgMap;
 		
@@ -87,6 +88,7 @@ namespace GSocket
 		{
 			Log.Info("GSocket.NetworkEngine", "NetworkEngine Destroy");
 			
+			if(_bufferHandle.IsAllocated) _bufferHandle.Free();
 			_buffer = null;
 			
 			if(_msgMap != null)
@@ -109,12 +111,15 @@ namespace GSocket
 			_instance = null;
 			
 			GSocket_close();
+			GC.SuppressFinalize(this);
 		}
 
 		public void Init(bool logEnabled = true, string logPath = null, int clientType = 3)
 		{
 			// 100 KB area the native side writes replies into. Each reply is a 16-byte header
-			// (cmd, subcmd, seq, size), followed by size payload bytes.
+			// (cmd, subcmd, seq, size), followed by size payload bytes. It stays pinned until the
+			// next Init or Dispose.
+			if(_bufferHandle.IsAllocated) _bufferHandle.Free();
 			_buffer = new byte[1024 * 100];
 			_msgMap = new Dictionary<int, Dictionary<int, object>>();
 			
@@ -123,9 +128,8 @@ namespace GSocket
 			
 			_clientType = clientType;
 			
-			GCHandle handle = GCHandle.Alloc(_buffer, GCHandleType.Pinned);
-			GSocket_create_engine(_clientType, 1, handle.AddrOfPinnedObject(), _logCb, _msgCb);
-			handle.Free();
+			_bufferHandle = GCHandle.Alloc(_buffer, GCHandleType.Pinned);
+			GSocket_create_engine(_clientType, 1, _bufferHandle.AddrOfPinnedObject(), _logCb, _msgCb);
 		}
 		
 		public bool connected
@@ -251,7 +255,8 @@ namespace GSocket
 
 		/// <summary>
 		/// Each _msgMap slot for a (cmd, subcmd) holds one kind of value: a List&lt;Message&gt; of
-		/// pending requests, or a Boardcast of standing handlers.
+		/// pending requests, or a Boardcast of standing handlers. A request on a Boardcast slot is
+		/// sent unstored, and its reply goes to the handlers.
 		/// </summary>
 		private void send(int cmd, int subcmd, byte[] requestData,
 			System.Type respondPbType,
@@ -281,7 +286,7 @@ namespace GSocket
 			}
 			else
 			{
-				(v as List<Message>).Add(msg);
+				(v as List<Message>)?.Add(msg);
 			}
 
 			// The message is stored before the native call, and seq is filled in from its return
@@ -304,7 +309,7 @@ namespace GSocket
 
 		/// <summary>
 		/// Handlers accumulate under one Boardcast. The last non-null response type wins for all of
-		/// them.
+		/// them. A slot of pending requests is replaced, dropping them as RemoveRespond does.
 		/// </summary>
 		private void addRespond(int cmd, int subcmd, System.Type respondPbType, OnRespond onRespond)
 		{
@@ -317,7 +322,7 @@ namespace GSocket
 			
 			object v;
 			Boardcast collection = null;
-			if(subMap.TryGetValue(subcmd, out v) == false)
+			if(subMap.TryGetValue(subcmd, out v) == false || !(v is Boardcast))
 			{
 				collection = new Boardcast();
 				subMap[subcmd] = collection;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 using GPlayer;
 using GVideo;
 using JaldaRix;
@@ -81,7 +82,18 @@ namespace Tests
 			Assert.True(Frames.Until(() => errors.Count == 2));
 			Assert.Equal(new[] { enErrorCode.AudioDeviceFaild, enErrorCode.GetVideoInfoFaild }, errors.ToArray());
 			Assert.Equal(GPlayer.StateEnum.Playing, player.currentState);
-			player.Stop();
+
+			liveplay_keep("block_ms", "400");
+			player.ChangeURL("rtmp://127.0.0.1/live/b");
+			Assert.True(Frames.Until(() => player.currentState == GPlayer.StateEnum.Playing));
+			Assert.True(Frames.Until(() => player.currentState == GPlayer.StateEnum.Idle));
+			player.Play("rtmp://127.0.0.1/live/c");
+			Assert.True(Frames.Until(() => liveplay_kept("player.url") == "rtmp://127.0.0.1/live/c"));
+			liveplay_report("player", 2);
+			Assert.True(Frames.Until(() => player.currentState == GPlayer.StateEnum.Playing));
+			Assert.True(Frames.Until(() => player.currentState == GPlayer.StateEnum.Idle));
+			Assert.Equal(enErrorCode.PlayFaild, player.errorCode);
+			liveplay_keep("block_ms", "0");
 		}
 
 		[Fact]
@@ -211,6 +223,8 @@ namespace Tests
 		public void VoiceLinkErrorsEndInIdle()
 		{
 			Audio voice = Audio.GetInstance();
+			List<int> threads = new List<int>();
+			voice.onStateChanged += (a, from, to) => threads.Add(Thread.CurrentThread.ManagedThreadId);
 			foreach (int status in new[] { 3, 11, 12 })
 			{
 				voice.StartPlay();
@@ -219,6 +233,7 @@ namespace Tests
 				Assert.True(Frames.Until(() => voice.currentState == JalneRa.StateEnum.Idle));
 				Assert.Equal(status == 3 ? VoiceError.Err_Playing_NetworkIssue : status == 11 ? VoiceError.Err_Found_Audio_Device : VoiceError.Err_Open_Audio_Device, voice.errorCode);
 			}
+			Assert.All(threads, id => Assert.Equal(Thread.CurrentThread.ManagedThreadId, id));
 		}
 
 		[Fact]
@@ -227,6 +242,8 @@ namespace Tests
 			AudioPlayer audio = AudioPlayer.GetInstance();
 			List<string> states = new List<string>();
 			List<VolumeMode> modes = new List<VolumeMode>();
+			audio.Play("no-such-stream");
+			Assert.True(Frames.Until(() => audio.currentState == JalneRaPlayer.StateEnum.Idle));
 			audio.onStateChanged += (a, from, to) => states.Add(from + ">" + to);
 			audio.onVolumeModeChange += (a, mode) => modes.Add(mode);
 			audio.Play("http://127.0.0.1/a.mp3");

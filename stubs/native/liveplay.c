@@ -3,13 +3,16 @@
  * JalneRaPlayer.AudioPlayer). It keeps what is set, lists devices from LIVEPLAY_VIDEO_DEVICES,
  * LIVEPLAY_AUDIO_DEVICES, LIVEPLAY_SPEAKER_DEVICES and LIVEPLAY_AUDIO_PROCESSES (';'-separated), answers 0 for
  * success and reports from its own thread what the wrappers wait for: SSCL_Play and SSCL_ChangeUrl report 2,
- * SSKJ_OnStage 1, DALRATRA_OnlyAudioStartPlay 1, SSCL_AudioOnly_Play 11.
+ * SSKJ_OnStage 1, DALRATRA_OnlyAudioStartPlay 1, SSCL_AudioOnly_Play 11. An init fails for a url without "://".
+ * A kept block_ms makes SSCL_Initial, SSCL_AudioOnly_Initial and SSCL_ChangeUrl block that long, as the plug-in's
+ * calls do.
  * For tests: liveplay_kept/liveplay_keep read and set a kept value; liveplay_report makes a registered
  * callback ("player", "video", "voice" or "audio") report any status code. */
 #include <pthread.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <unistd.h>
 
 typedef void (*status_callback)(int statusCode);
 
@@ -100,18 +103,24 @@ static const char *device_list(const char *variable, const char *fallback, int *
 #define FORMAT_AUDIO(name, key) int name(void *player, unsigned short rate, unsigned short bits, unsigned short channels) { \
     char text[64]; (void)player; snprintf(text, sizeof text, "%u/%u/%u", rate, bits, channels); liveplay_keep(key, text); return 0; }
 
-/* An empty url fails; else the url is kept and cb registered. */
+/* A url without a scheme fails; else the url is kept and cb registered. */
 static int initial(const char *url, const char *key, status_callback *slot, status_callback cb) {
-    if (!url || !*url) return -1;
+    if (!url || !strstr(url, "://")) return -1;
     liveplay_keep(key, url);
     *slot = cb;
+    usleep(kept_int("block_ms") * 1000);
     return 0;
 }
 
 /* GPlayer.Player: the live stream player. */
 int SSCL_Initial(const char *url, status_callback cb) { return initial(url, "player.url", &player_cb, cb); }
 int SSCL_Play(void) { liveplay_keep("player.state", "playing"); report(player_cb, 2); return 0; }
-int SSCL_ChangeUrl(const char *url) { liveplay_keep("player.url", url); report(player_cb, 2); return 0; }
+int SSCL_ChangeUrl(const char *url) {
+    liveplay_keep("player.url", url);
+    report(player_cb, 2);
+    usleep(kept_int("block_ms") * 1000);
+    return 0;
+}
 void SetTextureFromUnity(void *texture) { keep_int("texture", (long long)(size_t)texture); }
 void SSCL_SetAudioVolume(int volume) { keep_int("player.volume", volume); }
 void SSCL_Quit(void) { liveplay_keep("player.state", "quit"); }

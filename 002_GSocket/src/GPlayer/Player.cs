@@ -198,7 +198,7 @@ namespace GPlayer {
 					}
 					else {
 						SSCL_Quit();
-						Stop(enErrorCode.PlayFaild);
+						ThreadBridge.ExecuteAtMainThread((Action)(() => Stop(enErrorCode.PlayFaild)));
 						Log.Error("GPlayer.Player", "播放器当前状态不对或者播放地址前后不一致", _currentState, initUrl,
 							_url);
 					}
@@ -349,7 +349,7 @@ namespace GPlayer {
 					}
 					else {
 						SSCL_Quit();
-						Stop(enErrorCode.PlayFaild);
+						ThreadBridge.ExecuteAtMainThread((Action)(() => Stop(enErrorCode.PlayFaild)));
 						Log.Error("GPlayer.Player", "播放器当前状态不对或者切换播放地址前后不一致", _currentState, preUrl,
 							_url);
 					}

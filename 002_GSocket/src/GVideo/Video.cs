@@ -36,7 +36,7 @@ namespace GVideo
 		/// Marshal.PtrToStringAnsi(IntPtr ptr);
 		/// </summary>
 		[DllImport("liveplay", EntryPoint = "SSKJ_GetVideoDevice")]
-		[return: MarshalAs(UnmanagedType.LPStr)]
+		[return: MarshalAs(UnmanagedType.SysInt)]
 		private static extern IntPtr SSKJ_GetVideoDevice(IntPtr player, out int strLen);
 		/****	视频设备相关接口		****	end	****/
 
@@ -46,7 +46,7 @@ namespace GVideo
 
 
 		[DllImport("liveplay", EntryPoint = "SSKJ_GetAudioDevice")]
-		[return: MarshalAs(UnmanagedType.LPStr)]
+		[return: MarshalAs(UnmanagedType.SysInt)]
 		private static extern IntPtr SSKJ_GetAudioDevice(IntPtr player, out int strLen);
 
 		[DllImport("liveplay", EntryPoint = "SSKJ_GetAudioVolume")]
@@ -64,7 +64,7 @@ namespace GVideo
 		/// Marshal.PtrToStringAnsi(IntPtr ptr);
 		/// </summary>
 		[DllImport("liveplay", EntryPoint = "SSKJ_GetSpeakerDevice")]
-		[return: MarshalAs(UnmanagedType.LPStr)]
+		[return: MarshalAs(UnmanagedType.SysInt)]
 		private static extern IntPtr SSKJ_GetSpeakerDevice(IntPtr player, out int strLen);
 
 		[DllImport("liveplay", EntryPoint = "SSKJ_GetSpeakerVolume")]
@@ -577,6 +577,10 @@ namespace GVideo
 					else
 					{
 						Log.Error(this, "好吧，GVideo上报的错误码是没有找到音视频设备，不要再去调用下舞台了，会形成死循环的");
+						// The frame loop and texture that OffStage would release are released here.
+						StopCoroutine("CallPluginAtEndOfFrames");
+						Object.Destroy(_tex);
+						_tex = null;
 					}
 
 					//每次收到视频打开失败之后，调用一次当前状态切换。从Playing-Idle,

@@ -439,7 +439,7 @@ namespace JaldaRix
 			else
 			{
 				Libs.Utils.Log.Error(this, "无法获得设备管理器，麦克风非静音设置失败");
-				return 0;
+				return -1;
 			}
 		}
 		public int SetSpeakerDeviceMute()
@@ -451,7 +451,7 @@ namespace JaldaRix
 			else
 			{
 				Libs.Utils.Log.Error(this, "无法获得设备管理器，扬声器静音设置失败");
-				return 0;
+				return -1;
 			}
 		}
 
@@ -619,7 +619,7 @@ namespace JalneRa
 		/// Microphone list, returned as a pointer to a ';'-separated string.
 		/// </summary>
 		[DllImport("liveplay")]
-		[return: MarshalAs(UnmanagedType.LPStr)]
+		[return: MarshalAs(UnmanagedType.SysInt)]
 		private static extern IntPtr DALRATRA_OnlyAudioGetAudioDevice(IntPtr player, out Int32 deviceLen);
 
 		[DllImport("liveplay")]
@@ -822,8 +822,8 @@ namespace JalneRa
 		}
 
 		/// <summary>
-		/// Called from native code, possibly on a thread other than the main one. Codes 1, 2 and
-		/// the error branch are dispatched to the main thread before changing state.
+		/// Called from native code, possibly on a thread other than the main one. Every code is
+		/// dispatched to the main thread before changing state.
 		/// </summary>
 		private void __onMsg(int statusCode)
 		{
@@ -846,11 +846,12 @@ namespace JalneRa
 			}
 			else if (statusCode == 3)
 			{
-				// Code 3 changes the error and the state directly on the thread that invoked the
-				// callback.
-				_errorCode = ErrorEnum.Err_Playing_NetworkIssue;
-				Libs.Utils.Log.Error(this, "收到GAudio因为网络原因断开的事件");
-				setCurrentState(StateEnum.Idle);
+				Libs.Threads.ThreadBridge.ExecuteAtMainThread(() =>
+				{
+					_errorCode = ErrorEnum.Err_Playing_NetworkIssue;
+					Libs.Utils.Log.Error(this, "收到GAudio因为网络原因断开的事件");
+					setCurrentState(StateEnum.Idle);
+				});
 			}
 			else
 			{

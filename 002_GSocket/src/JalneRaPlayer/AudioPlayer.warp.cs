@@ -150,8 +150,7 @@ namespace JalneRaPlayer
 		}
 
 		/// <summary>
-		/// Runs on the main thread. On a nonzero status the player quits but stays in Preparing, so
-		/// a later Play is refused until Stop is called.
+		/// Runs on the main thread. On a nonzero status the player quits and goes back to Idle.
 		/// </summary>
 		private void startPlay(object statusCode)
 		{
@@ -165,6 +164,7 @@ namespace JalneRaPlayer
 			{
 				SSCL_AudioOnly_Quit();
 				Log.Error(this, "播放失败", statusCode);
+				setCurrentState(StateEnum.Idle);
 			}
 		}
 

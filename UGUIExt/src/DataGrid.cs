@@ -345,9 +345,9 @@ namespace UGUIExt{
 				rect.SetParent(transform,false);
 				// New cells go last, so child order still matches the data index.
 				rect.SetSiblingIndex(transform.childCount-1);
-				AbstractCell abrstractCell=cell.GetComponent<AbstractCell>();
-				_cellList.Add(abrstractCell);
-				return abrstractCell;
+				AbstractCell abstractCell=cell.GetComponent<AbstractCell>();
+				_cellList.Add(abstractCell);
+				return abstractCell;
 			}
 			return null;
 		}

@@ -57,24 +57,24 @@ namespace ElraNo
 		{
 			// OpenSubKey returns null for a missing "SOFTWARE" key, which would throw here before
 			// the null check.
-			RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE").OpenSubKey("Velnelor");
-			if (registryKey == null)
+			RegistryKey velnelorKey = Registry.CurrentUser.OpenSubKey("SOFTWARE").OpenSubKey("Velnelor");
+			if (velnelorKey == null)
 			{
 				Log.Error(this, "VelneLor Open Faild");
 				return "";
 			}
-			RegistryKey registryKey2 = registryKey.OpenSubKey("AxPlayer");
-			if (registryKey2 == null)
+			RegistryKey axPlayerKey = velnelorKey.OpenSubKey("AxPlayer");
+			if (axPlayerKey == null)
 			{
 				Log.Error(this, "AXPlayer Open Faild");
 				return "";
 			}
-			string result = (string)registryKey2.GetValue("Path");
-			if (string.IsNullOrEmpty(result))
+			string path = (string)axPlayerKey.GetValue("Path");
+			if (string.IsNullOrEmpty(path))
 			{
-				return result;
+				return path;
 			}
-			return result + "\\vip.dll";
+			return path + "\\vip.dll";
 		}
 
 		/// <summary>
@@ -118,31 +118,31 @@ namespace ElraNo
 
 		public string GetUserID()
 		{
-			IntPtr intPtr = bfapi_get_user_id();
-			string text = "";
-			if (intPtr != IntPtr.Zero)
+			IntPtr userIdPtr = bfapi_get_user_id();
+			string userId = "";
+			if (userIdPtr != IntPtr.Zero)
 			{
-				text = getString(intPtr, 100);
+				userId = getString(userIdPtr, 100);
 			}
 			// IDs shorter than 10 characters are treated as no user and return empty.
-			if (text.Length < 10)
+			if (userId.Length < 10)
 			{
 				return string.Empty;
 			}
-			return text;
+			return userId;
 		}
 
 		public string GetUserName()
 		{
 			int size = 0;
-			IntPtr intPtr = bfapi_get_user_name_ret(out size);
+			IntPtr userNamePtr = bfapi_get_user_name_ret(out size);
 			string result = "";
 			// The reported size is taken to include a trailing terminator, which is dropped before
 			// copying.
 			size--;
-			if (intPtr != IntPtr.Zero)
+			if (userNamePtr != IntPtr.Zero)
 			{
-				result = getString(intPtr, size);
+				result = getString(userNamePtr, size);
 			}
 			return result;
 		}
@@ -150,19 +150,19 @@ namespace ElraNo
 		public string GetUID()
 		{
 			int ret = -1;
-			IntPtr intPtr = bfapi_get_guid(out ret);
+			IntPtr guidPtr = bfapi_get_guid(out ret);
 			if (ret == 0)
 			{
-				if (intPtr != IntPtr.Zero)
+				if (guidPtr != IntPtr.Zero)
 				{
-					string text = getString(intPtr, 100);
-					Log.Info(this, "uid:", text);
-					if (!string.IsNullOrEmpty(text))
+					string uid = getString(guidPtr, 100);
+					Log.Info(this, "uid:", uid);
+					if (!string.IsNullOrEmpty(uid))
 					{
 						// Strips the first and last characters, e.g. "{ABC}" becomes "ABC"; a
 						// one-character result would make Substring throw.
-						text = text.Substring(1, text.Length - 2);
-						return text;
+						uid = uid.Substring(1, uid.Length - 2);
+						return uid;
 					}
 				}
 				return string.Empty;
@@ -179,14 +179,14 @@ namespace ElraNo
 			if (strPtr != IntPtr.Zero)
 			{
 				string text = Marshal.PtrToStringAnsi(strPtr);
-				byte[] array = new byte[strLen];
+				byte[] gbkBytes = new byte[strLen];
 				if (text == null)
 				{
-					Marshal.Copy(strPtr, array, 0, strLen);
+					Marshal.Copy(strPtr, gbkBytes, 0, strLen);
 					try
 					{
-						byte[] bytes = Encoding.Convert(Encoding.GetEncoding("gb2312"), Encoding.UTF8, array);
-						text = Encoding.UTF8.GetString(bytes);
+						byte[] utf8Bytes = Encoding.Convert(Encoding.GetEncoding("gb2312"), Encoding.UTF8, gbkBytes);
+						text = Encoding.UTF8.GetString(utf8Bytes);
 					}
 					catch (Exception ex)
 					{

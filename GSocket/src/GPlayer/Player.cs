@@ -168,7 +168,7 @@ namespace GPlayer {
 
 				setCurrentState(StateEnum.Preparing);
 
-				isStoped = false;
+				isStopped = false;
 
 				// The coroutine captures this url, so a later Stop or a different url before it
 				// runs makes the pending start a no-op.
@@ -206,20 +206,20 @@ namespace GPlayer {
 			}
 		}
 
-		private bool isStoped;
+		private bool isStopped;
 		
 		private System.Threading.Thread currPlayThread;
 		private System.Threading.Thread currChangeUrlThread;
 
 		/// <summary>
-		/// Runs on the main thread with the SSCL_Initial result; isStoped catches a Stop that
+		/// Runs on the main thread with the SSCL_Initial result; isStopped catches a Stop that
 		/// arrived after init succeeded but before this dispatch.
 		/// </summary>
 		private void startPlay(object statusCode) {
 			int status = (int)statusCode;
 			_errorCode = enErrorCode.None;
 			//0是成功
-			if (status == 0 && !isStoped) {
+			if (status == 0 && !isStopped) {
 				// The texture must exist before its native pointer is passed, and width and height
 				// come from Play, 640x480 by default.
 				_tex = new Texture2D(_width, _height, TextureFormat.RGBA32, false);
@@ -244,7 +244,7 @@ namespace GPlayer {
 					//解init
 					SSCL_Quit();
 
-					isStoped = true;
+					isStopped = true;
 
 					Log.Error(this, "Player 为NULL了，这个时候直接停止播放");
 
@@ -280,7 +280,7 @@ namespace GPlayer {
 					//解init
 					SSCL_Quit();
 
-					isStoped = true;
+					isStopped = true;
 					
 					_errorCode = enErrorCode.PlayFaild;
 					
@@ -387,7 +387,7 @@ namespace GPlayer {
 				//解init
 				SSCL_Quit();
 
-				isStoped = true;
+				isStopped = true;
 
 				if (currPlayThread != null) {
 					// Worker threads are aborted after SSCL_Quit so a pending init or url change

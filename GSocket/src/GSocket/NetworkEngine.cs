@@ -187,12 +187,12 @@ namespace GSocket
 		/// </summary>
 		public byte[] GetAuthData(string userName, string passwordMD5)
 		{
-			GCHandle handle = GCHandle.Alloc(MD5.MD5StringToHex(passwordMD5), GCHandleType.Pinned);
+			GCHandle passwordHandle = GCHandle.Alloc(MD5.MD5StringToHex(passwordMD5), GCHandleType.Pinned);
 			byte[] result = new byte[128];
-			GCHandle hand = GCHandle.Alloc(result, GCHandleType.Pinned);
-			int length = GSocket_get_authData(userName, handle.AddrOfPinnedObject(), hand.AddrOfPinnedObject());
-			handle.Free();
-			hand.Free();
+			GCHandle resultHandle = GCHandle.Alloc(result, GCHandleType.Pinned);
+			int length = GSocket_get_authData(userName, passwordHandle.AddrOfPinnedObject(), resultHandle.AddrOfPinnedObject());
+			passwordHandle.Free();
+			resultHandle.Free();
 			
 			using(ByteArray r = new ByteArray(result, length, 32, ByteArray.EndianEnum.Big))
 			{
@@ -203,14 +203,14 @@ namespace GSocket
 
 		public byte[] GetGtKey(string passwordMD5, byte[] authKey)
 		{
-			GCHandle handle = GCHandle.Alloc(MD5.MD5StringToHex(passwordMD5), GCHandleType.Pinned);
-			GCHandle hand = GCHandle.Alloc(authKey, GCHandleType.Pinned);
+			GCHandle passwordHandle = GCHandle.Alloc(MD5.MD5StringToHex(passwordMD5), GCHandleType.Pinned);
+			GCHandle authKeyHandle = GCHandle.Alloc(authKey, GCHandleType.Pinned);
 			byte[] result = new byte[128];
-			GCHandle h = GCHandle.Alloc(result, GCHandleType.Pinned);
-			int length = GSocket_get_gtkey(handle.AddrOfPinnedObject(), hand.AddrOfPinnedObject(), authKey.Length, h.AddrOfPinnedObject());
-			handle.Free();
-			hand.Free();
-			h.Free();
+			GCHandle resultHandle = GCHandle.Alloc(result, GCHandleType.Pinned);
+			int length = GSocket_get_gtkey(passwordHandle.AddrOfPinnedObject(), authKeyHandle.AddrOfPinnedObject(), authKey.Length, resultHandle.AddrOfPinnedObject());
+			passwordHandle.Free();
+			authKeyHandle.Free();
+			resultHandle.Free();
 			
 			using(ByteArray r = new ByteArray(result, length, 32, ByteArray.EndianEnum.Big))
 			{
@@ -484,15 +484,15 @@ namespace GSocket
 				else if(v is Boardcast)
 				{
 					// Broadcast entries stay registered, and every listed handler gets each push.
-					Boardcast bdc = v as Boardcast;
-					bdc.respondData = respondData;
-					if(bdc.respondPbType != null)
+					Boardcast broadcast = v as Boardcast;
+					broadcast.respondData = respondData;
+					if(broadcast.respondPbType != null)
 					{
-						bdc.respondPbObject = ProtoBufUtils.GetProto(bdc.respondPbType, respondData);
+						broadcast.respondPbObject = ProtoBufUtils.GetProto(broadcast.respondPbType, respondData);
 					}
-					foreach(OnRespond board in bdc.respondList)
+					foreach(OnRespond respond in broadcast.respondList)
 					{
-						board(bdc);
+						respond(broadcast);
 					}
 				}
 			}

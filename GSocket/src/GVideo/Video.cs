@@ -444,16 +444,16 @@ namespace GVideo
 			if (strPtr != IntPtr.Zero)
 			{
 				//1.获取的字符串转utf
-				string UTF8 = Marshal.PtrToStringAnsi(strPtr);
+				string text = Marshal.PtrToStringAnsi(strPtr);
 				byte[] gbkBytes = new byte[strLen];
 
-				if (UTF8 == null)
+				if (text == null)
 				{
 					Marshal.Copy(strPtr, gbkBytes, 0, strLen);
 					try
 					{
 						byte[] utf8Bytes = Encoding.Convert(Encoding.GetEncoding("gb2312"), Encoding.UTF8, gbkBytes);
-						UTF8 = Encoding.UTF8.GetString(utf8Bytes);
+						text = Encoding.UTF8.GetString(utf8Bytes);
 					}
 					catch (Exception ex)
 					{
@@ -462,8 +462,8 @@ namespace GVideo
 					}
 
 				}
-				Log.Info("C++ GetDevices :", UTF8);
-				return UTF8;
+				Log.Info("C++ GetDevices :", text);
+				return text;
 			}
 			return "";
 		}

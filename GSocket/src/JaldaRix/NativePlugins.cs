@@ -209,17 +209,17 @@ namespace JaldaRix
 		private string getString(IntPtr strPtr, int strLen)
 		{
 			if(strPtr != IntPtr.Zero){
-				var p = Marshal.PtrToStringAnsi(strPtr);
-				Byte[] byteStr = new Byte[strLen];
+				var text = Marshal.PtrToStringAnsi(strPtr);
+				Byte[] gbkBytes = new Byte[strLen];
 
-				if (p == null) {
-					Marshal.Copy(strPtr, byteStr, 0, strLen);
+				if (text == null) {
+					Marshal.Copy(strPtr, gbkBytes, 0, strLen);
 					try
 					{
 						// GetEncoding throws if the runtime has no GB2312 code page. The exception
 						// is logged and rethrown to the caller.
-						byte[] bs = System.Text.Encoding.Convert(System.Text.Encoding.GetEncoding("gb2312"), System.Text.Encoding.UTF8, byteStr);
-						p = Encoding.UTF8.GetString(bs);
+						byte[] utf8Bytes = System.Text.Encoding.Convert(System.Text.Encoding.GetEncoding("gb2312"), System.Text.Encoding.UTF8, gbkBytes);
+						text = Encoding.UTF8.GetString(utf8Bytes);
 					}
 					catch(System.Exception e)
 					{
@@ -227,8 +227,8 @@ namespace JaldaRix
 						throw;
 					}
 				}
-				Libs.Utils.Log.Info("C++ GetDevices :", p);
-				return p;
+				Libs.Utils.Log.Info("C++ GetDevices :", text);
+				return text;
 			}
 			return "";
 		}
@@ -754,14 +754,14 @@ namespace JalneRa
 		private string getString(IntPtr strPtr, int strLen)
 		{
 			if(strPtr != IntPtr.Zero){
-				var p = Marshal.PtrToStringAnsi(strPtr);
-				Byte[] byteStr = new Byte[strLen];
-				if (p == null) {
-					Marshal.Copy(strPtr, byteStr, 0, strLen);
+				var text = Marshal.PtrToStringAnsi(strPtr);
+				Byte[] gbkBytes = new Byte[strLen];
+				if (text == null) {
+					Marshal.Copy(strPtr, gbkBytes, 0, strLen);
 					try
 					{
-						byte[] bs = System.Text.Encoding.Convert(System.Text.Encoding.GetEncoding("gb2312"), System.Text.Encoding.UTF8, byteStr);
-						p = Encoding.UTF8.GetString(bs);
+						byte[] utf8Bytes = System.Text.Encoding.Convert(System.Text.Encoding.GetEncoding("gb2312"), System.Text.Encoding.UTF8, gbkBytes);
+						text = Encoding.UTF8.GetString(utf8Bytes);
 					}
 					catch(System.Exception e)
 					{
@@ -769,8 +769,8 @@ namespace JalneRa
 						throw;
 					}
 				}
-				Libs.Utils.Log.Info("C++ GetDevices :", p);
-				return p;
+				Libs.Utils.Log.Info("C++ GetDevices :", text);
+				return text;
 			}
 			return "";
 		}
@@ -805,14 +805,14 @@ namespace JalneRa
 		{
 			if (_currentState != targetState)
 			{
-				StateEnum tmpState = _currentState;
+				StateEnum oldState = _currentState;
 
 				Libs.Utils.Log.Info(this, "状态切换", _currentState, "-->", targetState);
 				_currentState = targetState;
 
 				if(onStateChanged != null)
 				{
-					onStateChanged(this, tmpState, _currentState);
+					onStateChanged(this, oldState, _currentState);
 				}
 			}
 			else

@@ -86,12 +86,12 @@ namespace JalneRaPlayer
 		{
 			if (_currentState != targetState)
 			{
-				StateEnum currentState = _currentState;
+				StateEnum oldState = _currentState;
 				Log.Info(this, "状态切换", _currentState, "->", targetState);
 				_currentState = targetState;
 				if (this.onStateChanged != null)
 				{
-					this.onStateChanged(this, currentState, _currentState);
+					this.onStateChanged(this, oldState, _currentState);
 				}
 			}
 			else
@@ -132,9 +132,9 @@ namespace JalneRaPlayer
 				// again afterwards because they may have changed while it blocked.
 				Loom.StartSingleThread(delegate(object arg)
 				{
-					string url2 = (string)arg;
-					int value = SSCL_AudioOnly_Initial(url2, _msgCb);
-					if (_currentState == StateEnum.Preparing && _url == url2)
+					string initUrl = (string)arg;
+					int value = SSCL_AudioOnly_Initial(initUrl, _msgCb);
+					if (_currentState == StateEnum.Preparing && _url == initUrl)
 					{
 						Loom.DispatchToMainThread(startPlay, value, false, true);
 					}
@@ -143,7 +143,7 @@ namespace JalneRaPlayer
 						// A stale start is torn down natively but the state is left as it is,
 						// because another request now owns it.
 						SSCL_AudioOnly_Quit();
-						Log.Error("JalneRaPlayer", "播放器当前状态不对或者播放地址前后不一致", _currentState, url2, _url);
+						Log.Error("JalneRaPlayer", "播放器当前状态不对或者播放地址前后不一致", _currentState, initUrl, _url);
 					}
 				}, url, System.Threading.ThreadPriority.Normal, true);
 			}
@@ -230,7 +230,7 @@ namespace JalneRaPlayer
 		/// </summary>
 		private void __onMsg(int statusCode)
 		{
-			Log.Info("JalneRaPlayer.AudioPlayer.__onMstg", "播放状态回调", statusCode);
+			Log.Info("JalneRaPlayer.AudioPlayer.__onMsg", "播放状态回调", statusCode);
 			// Code 3 means the stream ended (EVENT_NOSTREAM) and stops playback; 11 and 12 report
 			// volume present or absent.
 			if (statusCode == 3 && _currentState != StateEnum.Idle)

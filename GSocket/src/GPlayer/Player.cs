@@ -425,7 +425,7 @@ namespace GPlayer {
 			Log.Info("GPlayer.Player.__onMsg", "播放端状态回调", statusCode, "currentState:", _currentState);
 
 			//2: #define CACHE_EMPTY_FAILED		2//正常启播 正常处理
-			if (statusCode == 2 && _currentState != StateEnum.Idle) {
+			if (statusCode == (int)StatusCodeEnum.EVENT_PLAYING && _currentState != StateEnum.Idle) {
 				// Code 2 means playback started, the only path into Playing.
 				ThreadBridge.ExecuteAtMainThread((Action)(() => {
 					if (_currentState != StateEnum.Idle) {
@@ -435,7 +435,7 @@ namespace GPlayer {
 			}
 
 			//3: #define CACHE_FULL_SUCCESS		3// 启播过程中再次出现缓冲区满场景，需要外部重初始化 正常处理
-			if (statusCode == 3 && _currentState != StateEnum.Idle) {
+			if (statusCode == (int)StatusCodeEnum.EVENT_NOSTREAM && _currentState != StateEnum.Idle) {
 				ThreadBridge.ExecuteAtMainThread((Action)(() => {
 					if (_currentState != StateEnum.Idle) {
 						Log.Error(this, "正在播放时由于网络原因视频流断掉了");
@@ -448,7 +448,7 @@ namespace GPlayer {
 			}
 
 			//4: #define CACHE_FULL_FAILED		4//网络正常情况下，正常出现失败---播放端内部崩溃 需要针对性处理
-			if (statusCode == 4 && _currentState != StateEnum.Idle) //由于主线程上有其他对playerMesh赋值，偶现问题此处播放器已经是空
+			if (statusCode == (int)StatusCodeEnum.EVENT_ERROR_STREAM_FORMAT && _currentState != StateEnum.Idle) //由于主线程上有其他对playerMesh赋值，偶现问题此处播放器已经是空
 			{
 				ThreadBridge.ExecuteAtMainThread((Action)(() => {
 					if (_currentState != StateEnum.Idle) {
@@ -461,7 +461,7 @@ namespace GPlayer {
 				}));
 			}
 			//5: #define OPENAUDIO_FAILED		5//网络正常情况下，正常出现失败---音频设备失败
-			if (statusCode == 5 && _currentState != StateEnum.Idle) {
+			if (statusCode == (int)StatusCodeEnum.EVENT_ERROR_AUDIO_DEVICE && _currentState != StateEnum.Idle) {
 				// Codes 5 and 6 report an error but leave the state unchanged, so playback may
 				// continue.
 				ThreadBridge.ExecuteAtMainThread((Action)(() => {
@@ -470,7 +470,7 @@ namespace GPlayer {
 				}));
 			}
 			//6: #define GETVIDEODESC_FAILED		6//网络正常情况下，正常出现失败---获取视频流源失败
-			if (statusCode == 6 && _currentState != StateEnum.Idle) {
+			if (statusCode == (int)StatusCodeEnum.EVENT_ERROR_MEDIA_INFO && _currentState != StateEnum.Idle) {
 				ThreadBridge.ExecuteAtMainThread((Action)(() => {
 					Log.Error(this, "获取视频信息信息");
 					setCurrentErrorCode(enErrorCode.GetVideoInfoFaild);

@@ -129,7 +129,7 @@ namespace GSocket
 			_clientType = clientType;
 			
 			_bufferHandle = GCHandle.Alloc(_buffer, GCHandleType.Pinned);
-			GSocket_create_engine(_clientType, 1, _bufferHandle.AddrOfPinnedObject(), _logCb, _msgCb);
+			GSocket_create_engine(_clientType, NetworkUtils.VERSION, _bufferHandle.AddrOfPinnedObject(), _logCb, _msgCb);
 		}
 		
 		public bool connected
@@ -226,7 +226,7 @@ namespace GSocket
 		public void ReConnect()
 		{
 			GCHandle handle = GCHandle.Alloc(_buffer, GCHandleType.Pinned);
-			GSocket_create_engine(_clientType, 1, handle.AddrOfPinnedObject(), _logCb, _msgCb);
+			GSocket_create_engine(_clientType, NetworkUtils.VERSION, handle.AddrOfPinnedObject(), _logCb, _msgCb);
 			handle.Free();
 			SetHosts(_hosts, _ports);
 			SetGroupID(0);

@@ -517,7 +517,7 @@ namespace GVideo
 			// the latest status.
 			_errorCode = ErrorEnum.Err_None;
 			//上舞台
-			if (statusCode == 1)
+			if (statusCode == (int)StatusCodeEnum.OnStageSuccess)
 			{
 				// The plugin calls back on its own thread, but textures and events must be touched
 				// on Unity's main thread, so all state changes are posted there.
@@ -536,7 +536,7 @@ namespace GVideo
 				}), null);
 			}
 			//上舞台失败
-			else if (statusCode == 2)
+			else if (statusCode == (int)StatusCodeEnum.OnStageFailed)
 			{
 				ThreadBridge.ExecuteAtMainThread(new Action(delegate
 				{
@@ -558,7 +558,7 @@ namespace GVideo
 					Log.Error("准备调用OffStage");
 					// Codes 20 and 21 skip OffStage, because calling it for a missing device makes
 					// the plugin report the same error again in a loop.
-					if (statusCode != 20 && statusCode != 21)
+					if (statusCode != (int)StatusCodeEnum.Err_Found_Audio_Device && statusCode != (int)StatusCodeEnum.Err_Found_Video_Device)
 					{
 						//做一次OffStage
 						if (_player != IntPtr.Zero)
@@ -585,59 +585,59 @@ namespace GVideo
 
 					//每次收到视频打开失败之后，调用一次当前状态切换。从Playing-Idle,
 					//并且强行再调用一次OffStage
-					if (statusCode == 7)
+					if (statusCode == (int)StatusCodeEnum.Thread_Err_Audio_Encoder)
 					{
 						_errorCode = ErrorEnum.Err_Audio_Encoder;
 					}
-					if (statusCode == 8)
+					if (statusCode == (int)StatusCodeEnum.Thread_Err_Flv_Muxer)
 					{
 						_errorCode = ErrorEnum.Err_Flv_Muxer;
 					}
-					if (statusCode == 9)
+					if (statusCode == (int)StatusCodeEnum.Thread_Err_Video_Encoder)
 					{
 						_errorCode = ErrorEnum.Err_Video_Encoder;
 					}
 					//播放过程中掉线
-					if (statusCode == 10)
+					if (statusCode == (int)StatusCodeEnum.Thread_Err_Playing)
 					{
 						_errorCode = ErrorEnum.Err_Drop_Playing;
 					}
-					if (statusCode == 11)
+					if (statusCode == (int)StatusCodeEnum.Thread_Err_OnStage)
 					{
 						_errorCode = ErrorEnum.Err_Drop_OnStage;
 					}
 
 					//没有找到音频设备
-					if (statusCode == 20)
+					if (statusCode == (int)StatusCodeEnum.Err_Found_Audio_Device)
 					{
 						_errorCode = ErrorEnum.Err_Found_Audio_Device;
 					}
 					//没有找到视频设备
-					if (statusCode == 21)
+					if (statusCode == (int)StatusCodeEnum.Err_Found_Video_Device)
 					{
 						_errorCode = ErrorEnum.Err_Found_Video_Device;
 					}
 					//打开音频设备失败
-					if (statusCode == 22)
+					if (statusCode == (int)StatusCodeEnum.Err_Open_Audio_Device)
 					{
 						_errorCode = ErrorEnum.Err_Open_Audio_Device;
 					}
 					//打开视频设备失败
-					if (statusCode == 23)
+					if (statusCode == (int)StatusCodeEnum.Err_Open_Video_Device)
 					{
 						_errorCode = ErrorEnum.Err_Open_Video_Device;
 					}
-					if (statusCode == 24)
+					if (statusCode == (int)StatusCodeEnum.Err_Lost_Video_Device)
 					{
 						_errorCode = ErrorEnum.Err_Lost_Video_Device;
 					}
-					if (statusCode == 25)
+					if (statusCode == (int)StatusCodeEnum.Err_Lost_Audio_Device)
 					{
 						_errorCode = ErrorEnum.Err_Lost_Audio_Device;
 					}
 					// Codes not listed here keep Err_None, which was set at the top of this
 					// callback.
-					if (statusCode == 10000)
+					if (statusCode == (int)StatusCodeEnum.Event_On_Unknown_Exc)
 					{
 						_errorCode = ErrorEnum.Err_Unknown;
 					}

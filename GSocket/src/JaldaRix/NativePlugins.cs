@@ -828,7 +828,7 @@ namespace JalneRa
 		private void __onMsg(int statusCode)
 		{
 			Libs.Utils.Log.Info("JalneRa.Audio.__onMsg", "采集端状态回调", statusCode);
-			if (statusCode == 1)
+			if (statusCode == (int)StatusCodeEnum.PlaySuccess)
 			{
 				Libs.Threads.ThreadBridge.ExecuteAtMainThread(() =>
 				{
@@ -836,7 +836,7 @@ namespace JalneRa
 					setCurrentState(StateEnum.Playing);
 				});
 			}
-			else if (statusCode == 2)
+			else if (statusCode == (int)StatusCodeEnum.PlayFailed)
 			{
 				Libs.Threads.ThreadBridge.ExecuteAtMainThread(() =>
 				{
@@ -844,7 +844,7 @@ namespace JalneRa
 					setCurrentState(StateEnum.Idle);
 				});
 			}
-			else if (statusCode == 3)
+			else if (statusCode == (int)StatusCodeEnum.Error_Playing)
 			{
 				Libs.Threads.ThreadBridge.ExecuteAtMainThread(() =>
 				{
@@ -859,15 +859,15 @@ namespace JalneRa
 				{
 					// Only 10000, 11 and 12 set _errorCode. Any other code leaves the previous
 					// error in place but still moves the state to Idle.
-					if (statusCode == 10000)
+					if (statusCode == (int)StatusCodeEnum.Event_On_Unknown_Exc)
 					{
 						_errorCode = ErrorEnum.Err_Unknown;
 					}
-					if (statusCode == 11)
+					if (statusCode == (int)StatusCodeEnum.Error_Found_Audio_Device)
 					{
 						_errorCode = ErrorEnum.Err_Found_Audio_Device;
 					}
-					if (statusCode == 12)
+					if (statusCode == (int)StatusCodeEnum.Error_Open_Audio_Device)
 					{
 						_errorCode = ErrorEnum.Err_Open_Audio_Device;
 					}

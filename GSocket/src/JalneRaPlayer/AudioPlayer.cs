@@ -233,7 +233,7 @@ namespace JalneRaPlayer
 			Log.Info("JalneRaPlayer.AudioPlayer.__onMsg", "播放状态回调", statusCode);
 			// Code 3 means the stream ended (EVENT_NOSTREAM) and stops playback; 11 and 12 report
 			// volume present or absent.
-			if (statusCode == 3 && _currentState != StateEnum.Idle)
+			if (statusCode == (int)StatusCodeEnum.EVENT_NOSTREAM && _currentState != StateEnum.Idle)
 			{
 				ThreadBridge.ExecuteAtMainThread(new Action(delegate
 				{
@@ -243,7 +243,7 @@ namespace JalneRaPlayer
 					}
 				}), null);
 			}
-			else if (statusCode == 11 && _currentState != StateEnum.Idle)
+			else if (statusCode == (int)StatusCodeEnum.EVENT_HAVEVOLUME && _currentState != StateEnum.Idle)
 			{
 				ThreadBridge.ExecuteAtMainThread(new Action(delegate
 				{
@@ -253,7 +253,7 @@ namespace JalneRaPlayer
 					}
 				}), null);
 			}
-			else if (statusCode == 12 && _currentState != StateEnum.Idle)
+			else if (statusCode == (int)StatusCodeEnum.EVENT_NOVOLUME && _currentState != StateEnum.Idle)
 			{
 				ThreadBridge.ExecuteAtMainThread(new Action(delegate
 				{

@@ -1,4 +1,3 @@
-using UGUIExt;
 using UnityEngine;
 
 namespace UGUIExt

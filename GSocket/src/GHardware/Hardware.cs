@@ -69,11 +69,11 @@ namespace GHardware {
 		/// main-thread dispatcher.
 		/// </summary>
 		private void _onCallback(int statusCode) {
-			ThreadBridge.ExecuteAtMainThread((Action)(() => {
+			ThreadBridge.ExecuteAtMainThread(() => {
 				if (onStatus != null) {
 					onStatus(this, statusCode);
 				}
-			}));
+			});
 		}
 
 		public bool CheckHardWareAvaliable (int deviceID) {

@@ -198,7 +198,7 @@ namespace GPlayer {
 					}
 					else {
 						SSCL_Quit();
-						ThreadBridge.ExecuteAtMainThread((Action)(() => Stop(enErrorCode.PlayFaild)));
+						ThreadBridge.ExecuteAtMainThread(() => Stop(enErrorCode.PlayFaild));
 						Log.Error("GPlayer.Player", "播放器当前状态不对或者播放地址前后不一致", _currentState, initUrl,
 							_url);
 					}
@@ -349,7 +349,7 @@ namespace GPlayer {
 					}
 					else {
 						SSCL_Quit();
-						ThreadBridge.ExecuteAtMainThread((Action)(() => Stop(enErrorCode.PlayFaild)));
+						ThreadBridge.ExecuteAtMainThread(() => Stop(enErrorCode.PlayFaild));
 						Log.Error("GPlayer.Player", "播放器当前状态不对或者切换播放地址前后不一致", _currentState, preUrl,
 							_url);
 					}
@@ -427,16 +427,16 @@ namespace GPlayer {
 			//2: #define CACHE_EMPTY_FAILED		2//正常启播 正常处理
 			if (statusCode == (int)StatusCodeEnum.EVENT_PLAYING && _currentState != StateEnum.Idle) {
 				// Code 2 means playback started, the only path into Playing.
-				ThreadBridge.ExecuteAtMainThread((Action)(() => {
+				ThreadBridge.ExecuteAtMainThread(() => {
 					if (_currentState != StateEnum.Idle) {
 						setCurrentState(StateEnum.Playing);
 					}
-				}));
+				});
 			}
 
 			//3: #define CACHE_FULL_SUCCESS		3// 启播过程中再次出现缓冲区满场景，需要外部重初始化 正常处理
 			if (statusCode == (int)StatusCodeEnum.EVENT_NOSTREAM && _currentState != StateEnum.Idle) {
-				ThreadBridge.ExecuteAtMainThread((Action)(() => {
+				ThreadBridge.ExecuteAtMainThread(() => {
 					if (_currentState != StateEnum.Idle) {
 						Log.Error(this, "正在播放时由于网络原因视频流断掉了");
 						Stop(enErrorCode.PlayFaild);
@@ -444,13 +444,13 @@ namespace GPlayer {
 					else {
 						Log.Error(this, "GPlayer不应该执行到这里A");
 					}
-				}));
+				});
 			}
 
 			//4: #define CACHE_FULL_FAILED		4//网络正常情况下，正常出现失败---播放端内部崩溃 需要针对性处理
 			if (statusCode == (int)StatusCodeEnum.EVENT_ERROR_STREAM_FORMAT && _currentState != StateEnum.Idle) //由于主线程上有其他对playerMesh赋值，偶现问题此处播放器已经是空
 			{
-				ThreadBridge.ExecuteAtMainThread((Action)(() => {
+				ThreadBridge.ExecuteAtMainThread(() => {
 					if (_currentState != StateEnum.Idle) {
 						Log.Error(this, "调用SSCL_Play的时候失败");
 						Stop(enErrorCode.PlayFaild);
@@ -458,23 +458,23 @@ namespace GPlayer {
 					else {
 						Log.Error(this, "GPlayer不应该执行到这里B");
 					}
-				}));
+				});
 			}
 			//5: #define OPENAUDIO_FAILED		5//网络正常情况下，正常出现失败---音频设备失败
 			if (statusCode == (int)StatusCodeEnum.EVENT_ERROR_AUDIO_DEVICE && _currentState != StateEnum.Idle) {
 				// Codes 5 and 6 report an error but leave the state unchanged, so playback may
 				// continue.
-				ThreadBridge.ExecuteAtMainThread((Action)(() => {
+				ThreadBridge.ExecuteAtMainThread(() => {
 					Log.Error(this, "打开声卡失败");
 					setCurrentErrorCode(enErrorCode.AudioDeviceFaild);
-				}));
+				});
 			}
 			//6: #define GETVIDEODESC_FAILED		6//网络正常情况下，正常出现失败---获取视频流源失败
 			if (statusCode == (int)StatusCodeEnum.EVENT_ERROR_MEDIA_INFO && _currentState != StateEnum.Idle) {
-				ThreadBridge.ExecuteAtMainThread((Action)(() => {
+				ThreadBridge.ExecuteAtMainThread(() => {
 					Log.Error(this, "获取视频信息信息");
 					setCurrentErrorCode(enErrorCode.GetVideoInfoFaild);
-				}));
+				});
 			}
 		}
 

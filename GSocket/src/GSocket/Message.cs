@@ -84,7 +84,7 @@ namespace GSocket
                 proto = ProtoBuf.ProtoBufUtils.GetProto(typeof(T), bytes);
                 _protoMap[i] = proto;
             }
-            return (T)(proto);
+            return (T)proto;
 
         }
     }

@@ -390,9 +390,9 @@ namespace GSocket
 		private static void __onLog(string args)
 		{
 			string logstr = Log.GetDebugString("GSocket.NetworkEngine", "onLog", args);
-			ThreadBridge.ExecuteAtMainThread(new System.Action(()=>{
+			ThreadBridge.ExecuteAtMainThread(()=>{
 				Log.Info(null, logstr);
-			}));
+			});
 		}
 		
 		[MonoPInvokeCallback(typeof(GSocketCallback))]

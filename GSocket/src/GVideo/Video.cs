@@ -295,8 +295,7 @@ namespace GVideo
 			if (player != IntPtr.Zero)
 			{
 				int iLen;
-				IntPtr strPtr = IntPtr.Zero;
-				strPtr = SSKJ_GetVideoDevice(player, out iLen);
+				IntPtr strPtr = SSKJ_GetVideoDevice(player, out iLen);
 
 				if (strPtr != IntPtr.Zero)
 				{
@@ -361,8 +360,7 @@ namespace GVideo
 			if (player != IntPtr.Zero)
 			{
 				int iLen;
-				IntPtr strPtr = IntPtr.Zero;
-				strPtr = SSKJ_GetAudioDevice(player, out iLen);
+				IntPtr strPtr = SSKJ_GetAudioDevice(player, out iLen);
 				if (strPtr != IntPtr.Zero)
 				{
 					string devicesStr = getString(strPtr, iLen);
@@ -415,8 +413,7 @@ namespace GVideo
 			if (player != IntPtr.Zero)
 			{
 				int iLen;
-				IntPtr strPtr = IntPtr.Zero;
-				strPtr = SSKJ_GetSpeakerDevice(player, out iLen);
+				IntPtr strPtr = SSKJ_GetSpeakerDevice(player, out iLen);
 				if (strPtr != IntPtr.Zero)
 				{
 					string devicesStr = getString(strPtr, iLen);
